@@ -81,8 +81,8 @@ namespace DFSCertUninstall.Tests
                 File.WriteAllText(plugin, "");
             }
             File.WriteAllText("services/" + Service, "Running");
-            Issued(StoreLocation.LocalMachine, "root.der");
-            Issued(StoreLocation.CurrentUser, "leaf.der");
+            Issued(StoreLocation.LocalMachine, "root.cer");
+            Issued(StoreLocation.CurrentUser, "leaf.cer");
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
@@ -102,8 +102,8 @@ namespace DFSCertUninstall.Tests
         {
             Assert.Single(CloseBoxes(() => Assert.True(Program.RemoveCertificate())));
 
-            Issued(StoreLocation.LocalMachine, "root.der", "leaf.der");
-            Issued(StoreLocation.CurrentUser, "leaf.der");
+            Issued(StoreLocation.LocalMachine, "root.cer", "leaf.cer");
+            Issued(StoreLocation.CurrentUser, "leaf.cer");
             Assert.Equal(new[] { "Fabrikam", "Fabrikam" }, CloseBoxes(() => Assert.True(Program.RemoveCertificate())));
             Assert.Equal(0, Issued(StoreLocation.LocalMachine) + Issued(StoreLocation.CurrentUser));
         }
