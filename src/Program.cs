@@ -46,10 +46,15 @@ namespace DFSCertUninstall
             }
 
             //remove cert
-            RemoveCertificate();
-
-            //start DFS
-            RestartService("Dell Foundation Services", 60000);
+            try
+            {
+                RemoveCertificate();
+            }
+            finally
+            {
+                //start DFS
+                RestartService("Dell Foundation Services", 60000);
+            }
         }
 
         private static bool WindowsServiceIsRunning()
@@ -94,13 +99,17 @@ namespace DFSCertUninstall
             {
                 Console.Write("Unable to stop Windows Service.");
             }
+            finally
+            {
+                service.Dispose();
+            }
             return false;
         }
 
         public static bool RemoveCertificate()
         {
             // Opening the machine root store for writing needs administrator rights, and a failure
-            // here is not caught, so the rest of Main does not run.
+            // here is not caught; Main still starts the service again.
             X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadWrite | OpenFlags.IncludeArchived);
             // The issuer match is a substring test, and validOnly false also picks up expired or
@@ -151,7 +160,11 @@ namespace DFSCertUninstall
             }
             catch (Exception ex)
             {
-                Console.Write("Error launching Windows Service Admin.", ex);
+                Console.Write("Error launching Windows Service Admin. {0}", ex);
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -83,10 +84,22 @@ namespace DFSCertUninstall.Tests
             File.WriteAllText("services/" + Service, "Running");
             Issued(StoreLocation.LocalMachine, "root.cer");
             Issued(StoreLocation.CurrentUser, "leaf.cer");
+            MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            // Mono's machine Root store, made immutable, makes the removal throw.
+            string trust = "/usr/share/.mono/certs/Trust";
+            Process.Start("chattr", "+i " + trust).WaitForExit();
+            try
+            {
+                Assert.Throws<TargetInvocationException>(() => main.Invoke(null, new object[] { new string[0] }));
+            }
+            finally
+            {
+                Process.Start("chattr", "-i " + trust).WaitForExit();
+            }
+            Assert.Equal(ServiceControllerStatus.Running, Program.GetServiceStatus(Service));
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
-            MethodInfo main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             CloseBoxes(() => main.Invoke(null, new object[] { new string[0] }));
             Console.SetOut(console);
 
