@@ -170,14 +170,14 @@ namespace DFSCertUninstall
 
         public static ServiceControllerStatus GetServiceStatus(string serviceName)
         {
-            using (System.ServiceProcess.ServiceController psc = new System.ServiceProcess.ServiceController())
+            using (ServiceController service = new ServiceController())
             {
-                psc.MachineName = "."; // this computer
-                psc.ServiceName = serviceName;
+                service.MachineName = "."; // this computer
+                service.ServiceName = serviceName;
 
                 // Reading Status throws for an unknown service name, which WindowsServiceIsRunning
                 // reports as not running.
-                return psc.Status;
+                return service.Status;
             }
         }
     }
